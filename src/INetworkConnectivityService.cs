@@ -1,0 +1,16 @@
+using System.ComponentModel;
+
+namespace Lorvinix.Mobile
+{
+    public interface INetworkConnectivityService : INotifyPropertyChanged
+    {
+        NetworkConnectivityType ConnectivityType { get; }
+    }
+
+    public enum NetworkConnectivityType
+    {
+        None,
+        Wifi,
+        Mobile
+    }
+}

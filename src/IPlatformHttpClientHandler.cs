@@ -1,0 +1,9 @@
+using System.Net.Http;
+
+namespace Lorvinix.Mobile
+{
+    public interface IPlatformHttpClientHandler
+    {
+        HttpMessageHandler Handler { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Lorvinix.Mobile
+{
+    public interface IServiceEndpointKindProvider
+    {
+        string GetKind();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Lorvinix.Mobile.Lifecycle
+{
+	public interface IActiveLifetime
+    {
+        bool IsActive { get; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Lorvinix.Mobile
+{
+	public abstract class UserDataConnectorProviderFactory : DataConnectorProviderFactory
+	{
+	}
+}

@@ -14,12 +14,12 @@ namespace Lorvinix.Mobile.Accounts
 	using Path = System.IO.Path;
 
 	using IO;
-	using Libronix.Utility.Invariant;
-	using Libronix.Utility.Logging;
+	using Sytato.Utility.Invariant;
+	using Sytato.Utility.Logging;
 	using Threading;
-	using Libronix.Utility;
-	using Libronix.Utility.Data;
-	using Libronix.Utility.IfNotNull;
+	using Sytato.Utility;
+	using Sytato.Utility.Data;
+	using Sytato.Utility.IfNotNull;
 
 	public class AuthenticatedUserDataConnectorProviderFactory : UserDataConnectorProviderFactory
 	{

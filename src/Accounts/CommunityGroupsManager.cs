@@ -6,7 +6,6 @@ namespace Lorvinix.Mobile.Accounts
 	using System.Threading;
 	using System.Threading.Tasks;
 	using Sytato.Utility;
-	using Sytato.Utility.Connectivity;
 	using Sytato.Utility.Logging;
 	using Sytato.Utility.Net;
 	using Lorvinix.AccountServices.V1.Client;

@@ -13,10 +13,10 @@ namespace Lorvinix.Mobile.SQLite
 	using System.Data;
 
 	using IO;
-	using Libronix.Utility.Invariant;
-	using Libronix.Utility.Logging;
-	using Libronix.Utility;
-	using Libronix.Utility.Data;
+	using Sytato.Utility.Invariant;
+	using Sytato.Utility.Logging;
+	using Sytato.Utility;
+	using Sytato.Utility.Data;
 
 	using SQLitePCL;
 	using sqlite3 = SQLitePCL.sqlite3;
@@ -27,6 +27,11 @@ namespace Lorvinix.Mobile.SQLite
 	/// </summary>
 	public sealed class SQLiteConnector : IConnector
 	{
+		static SQLiteConnector()
+		{
+			Batteries_V2.Init();
+		}
+
 		/// <summary>
 		/// Creates the instance.
 		/// </summary>
@@ -198,18 +203,18 @@ namespace Lorvinix.Mobile.SQLite
 		void VerifyOk(int rc)
 		{
 			if (rc != raw.SQLITE_OK)
-				throw new SQLiteConnectorException(raw.sqlite3_errmsg(m_db), rc);
+				throw new SQLiteConnectorException(raw.sqlite3_errmsg(m_db).utf8_to_string(), rc);
 		}
 
 		void VerifyDone(int rc)
 		{
 			if (rc != raw.SQLITE_DONE)
-				throw new SQLiteConnectorException(raw.sqlite3_errmsg(m_db), rc);
+				throw new SQLiteConnectorException(raw.sqlite3_errmsg(m_db).utf8_to_string(), rc);
 		}
 
 		IEnumerable<sqlite3_stmt> PrepareStatement(string text)
 		{
-			while (text != null)
+			while (!string.IsNullOrWhiteSpace(text))
 			{
 				// Each pass prepares the next statement from the trimmed text, and sqlite writes
 				// the unparsed remainder back into text; callers own and dispose each yielded

@@ -9,8 +9,8 @@ namespace Lorvinix.Mobile.SQLite
 	using System.Data.Common;
 
 	using IO;
-	using Libronix.Utility.Logging;
-	using Libronix.Utility.Data;
+	using Sytato.Utility.Logging;
+	using Sytato.Utility.Data;
 
 	/// <summary>
 	/// Provides connections to an sqlite3 DB.

@@ -9,7 +9,7 @@ namespace Lorvinix.Mobile.SQLite
 	using System.Data;
 	using System.IO;
 	using IO;
-	using Libronix.Utility.Data;
+	using Sytato.Utility.Data;
 
 	/// <summary>
 	/// Creates <see cref="SQLiteConnectorProvider"/> instances using the specified file path.

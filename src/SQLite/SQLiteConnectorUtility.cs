@@ -72,7 +72,7 @@ namespace Lorvinix.Mobile.SQLite
 
 					if (rc != raw.SQLITE_OK)
 					{
-						throw new SQLiteConnectorException(raw.sqlite3_errmsg(db), rc);
+						throw new SQLiteConnectorException(raw.sqlite3_errmsg(db).utf8_to_string(), rc);
 					}
 				}
 			}
@@ -84,12 +84,12 @@ namespace Lorvinix.Mobile.SQLite
 			// reference types that are read directly.
 			if (t == typeof(string))
 			{
-				return raw.sqlite3_column_text(stmt, index);
+				return raw.sqlite3_column_text(stmt, index).utf8_to_string();
 			}
 
 			if (t == typeof(byte[]))
 			{
-				return raw.sqlite3_column_blob(stmt, index);
+				return raw.sqlite3_column_blob(stmt, index).ToArray();
 			}
 
 			t = Nullable.GetUnderlyingType(t) ?? t;

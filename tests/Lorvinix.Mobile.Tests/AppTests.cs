@@ -4,6 +4,7 @@ using System.Net;
 using System.Reflection;
 using System.Resources;
 using System.Threading;
+using System.Threading.Tasks;
 using MvvmCross.Platform;
 using Xunit;
 using Lorvinix.Mobile.Accounts;
@@ -34,7 +35,7 @@ namespace Lorvinix.Mobile.Tests
 		}
 
 		[Fact]
-		public void GroupsManagerSkipsAfterLongInactivityAndReportsALostSignIn()
+		public async Task GroupsManagerSkipsAfterLongInactivityAndReportsALostSignIn()
 		{
 			var app = TestApp.Start(isActive: false);
 			app.SignIn(1);
@@ -44,7 +45,7 @@ namespace Lorvinix.Mobile.Tests
 			Assert.False(StartAndWaitForGroups(inactive, TimeSpan.FromSeconds(1)));
 
 			var unauthorizedClient = new ServiceClientFactory(() => new OAuthCredentials { AccessToken = "unknown" }, "Tests/1.0").CreateAccountServicesClient();
-			new CommunityGroupsManager(1, unauthorizedClient, app.AuthenticationManager, app).Start().Wait();
+			await new CommunityGroupsManager(1, unauthorizedClient, app.AuthenticationManager, app).Start();
 			TestApp.WaitUntil(() => app.Reauthentication.ReauthenticateCount == 1);
 		}
 

@@ -53,10 +53,11 @@ namespace Lorvinix.Mobile.Desktop
 
 		public override bool TryDeleteFile(string path)
 		{
+			var fullPath = GetFullPath(path);
 			try
 			{
-				if (File.Exists(GetFullPath(path)))
-					File.Delete(GetFullPath(path));
+				if (File.Exists(fullPath))
+					File.Delete(fullPath);
 				return true;
 			}
 			catch (IOException)

@@ -45,14 +45,15 @@ namespace Lorvinix.Mobile.Accounts
 
 		protected override IConnectorProvider GetProviderForPathCore(string relativePath, Func<string, IDbConnection> createConnection, Func<IConnector, bool> validateDatabase, Action<IConnector> createDatabase, Func<string, bool> isDatabaseCorrupt)
 		{
-			var connectorProvider = new SuspendableConnectorProvider(this, relativePath, createConnection, validateDatabase, createDatabase, isDatabaseCorrupt);
-
 			// Weak references let providers that nothing else holds be collected; the lock guards
-			// the list against the authentication handler walking it.
+			// the list against the authentication handler walking it, and keeps a provider from
+			// being built for a folder that the handler is moving away from.
 			lock (m_connectorProviders)
+			{
+				var connectorProvider = new SuspendableConnectorProvider(this, relativePath, createConnection, validateDatabase, createDatabase, isDatabaseCorrupt);
 				m_connectorProviders.Add(new WeakReference<SuspendableConnectorProvider>(connectorProvider));
-
-			return connectorProvider;
+				return connectorProvider;
+			}
 		}
 
 		private void UpdateUserId()
@@ -62,7 +63,6 @@ namespace Lorvinix.Mobile.Accounts
 
 		IConnectorProvider CreateUserDataConnectorProvider(string relativePath, Func<string, IDbConnection> createConnection, Func<IConnector, bool> validateDatabase, Action<IConnector> createDatabase, Func<string, bool> isDatabaseCorrupt)
 		{
-			UpdateUserId();
 			var fullPath = Path.Combine(GetUserDataPath(m_userId), relativePath);
 			// Passes the path joined with the current user's folder to the base class's provider
 			// creation.
@@ -91,15 +91,21 @@ namespace Lorvinix.Mobile.Accounts
 				// below rebuild against the new folder.
 				m_userId = newUserId;
 
-				// migrate data from non-logged in state to logged in state if user is logging in and files exist
-				if (!oldUserId.HasValue && newUserId.HasValue)
-					MoveUserData(oldUserId, newUserId);
-
-				foreach (var weakReference in m_connectorProviders)
+				try
 				{
-					SuspendableConnectorProvider connectorProvider;
-					if (weakReference.TryGetTarget(out connectorProvider))
-						connectorProvider.Resume();
+					// migrate data from non-logged in state to logged in state if user is logging in and files exist
+					if (!oldUserId.HasValue && newUserId.HasValue)
+						MoveUserData(oldUserId, newUserId);
+				}
+				finally
+				{
+					// A move that fails still resumes the providers, so that no connector waits forever.
+					foreach (var weakReference in m_connectorProviders)
+					{
+						SuspendableConnectorProvider connectorProvider;
+						if (weakReference.TryGetTarget(out connectorProvider))
+							connectorProvider.Resume();
+					}
 				}
 			}
 		}

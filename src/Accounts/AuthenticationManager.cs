@@ -24,7 +24,7 @@ namespace Lorvinix.Mobile.Accounts
 
 		private event EventHandler AuthenticationStateChanging;
 
-		private event EventHandler UserUpdated;
+		public event EventHandler UserUpdated;
 
 		private readonly Lazy<AuthenticationManagerSettings> m_settings;
 		private readonly IAccountStore m_accountStore;
@@ -239,6 +239,10 @@ namespace Lorvinix.Mobile.Accounts
 				if (m_user != null && m_user.Id != user.Id)
 				{
 					this.DeleteUser(connector, m_user.Id);
+
+					// the previous user's refresh must neither overwrite this user nor hold up this user's refresh
+					this.m_updateUserCancellationTokenSource?.Cancel();
+					this.m_updateUserCancellationTokenSource = null;
 				}
 
 				this.CreateUser(connector, user.Id, user.Email.Value, credentials.ImpersonatorId, credentials.AccessCredentials.Token, credentials.AccessCredentials.Secret, needsUserUpdate ? null : user.ToJson());
@@ -282,6 +286,7 @@ namespace Lorvinix.Mobile.Accounts
 					{
 						int userId = this.m_userAccessCredentials.UserId;
 						UserDto user = await Task.Run(() => this.GetUser(userId), token);
+						token.ThrowIfCancellationRequested();
 
 						if (user != null && user.Id.HasValue && user.Email != null && user.Email.Value != null)
 						{
@@ -301,7 +306,7 @@ namespace Lorvinix.Mobile.Accounts
 							Log.Warn("Could not update user: {0}", user != null ? user.ToJson() : null);
 						}
 					}
-					catch (Exception ex)
+					catch (Exception ex) when (!(ex is OperationCanceledException && token.IsCancellationRequested))
 					{
 						Log.Warn("Error updating user: {0}", ex);
 					}

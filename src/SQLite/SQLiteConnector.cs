@@ -70,7 +70,17 @@ namespace Lorvinix.Mobile.SQLite
 			if (m_db == null)
 			{
 				var rc = raw.sqlite3_open(m_path, out m_db);
-				VerifyOk(rc);
+				try
+				{
+					VerifyOk(rc);
+				}
+				catch
+				{
+					// sqlite hands back a handle even when the open fails; it is closed so that the
+					// next call opens the file again.
+					DisposableUtility.Dispose(ref m_db);
+					throw;
+				}
 			}
 			// Each scope adds one reference. For example, two OpenConnection calls make the count
 			// 2; disposing one scope leaves it at 1 with the file open, and disposing the second

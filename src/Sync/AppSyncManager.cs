@@ -195,7 +195,7 @@ namespace Lorvinix.Mobile.Sync
 
 		private void SyncManagerExceptionHandled(object sender, Sytato.Utility.GenericEventArgs<Exception> e)
 		{
-			Log.Warn("SyncManagerExceptionHandled {0}", e.Value as SyncClientException);
+			Log.Warn("SyncManagerExceptionHandled {0}", e.Value);
 
 			var syncClientException = e.Value as SyncClientException;
 			if (syncClientException != null)

@@ -19,6 +19,8 @@ namespace Lorvinix.Mobile.Tests
 			var manager = app.AuthenticationManager;
 			var stateChanges = 0;
 			manager.AuthenticationStateChanged += (sender, e) => stateChanges++;
+			var userUpdates = 0;
+			manager.UserUpdated += (sender, e) => userUpdates++;
 			Assert.False(manager.IsSignedIn);
 
 			Assert.True(manager.SetSignedInUser(new UserDto { Id = 1, Email = "old@example.com" }, true, TestApp.Credentials(1, 9)));
@@ -28,7 +30,9 @@ namespace Lorvinix.Mobile.Tests
 			var credentials = manager.GetOAuthCredentials();
 			Assert.Equal(new[] { "secure-consumer", "secure-secret", "token-1", "secret-1" }, new[] { credentials.ConsumerToken, credentials.ConsumerSecret, credentials.AccessToken, credentials.AccessSecret });
 
-			TestApp.WaitUntil(() => manager.User.Alias != null);
+			// Raised at sign-in, then once more when the refresh from account services is in.
+			TestApp.WaitUntil(() => userUpdates == 2);
+			Assert.Equal("One", manager.User.Alias.Value);
 			Assert.Equal("one@example.com", manager.User.Email.Value);
 			Assert.False(manager.SetSignedInUser(new UserDto { Id = 1, Email = "old@example.com" }, false, TestApp.Credentials(1, 9)));
 
@@ -36,6 +40,12 @@ namespace Lorvinix.Mobile.Tests
 			Assert.True(restored.IsSignedIn);
 			Assert.True(restored.IsImpersonator);
 			Assert.Equal("One", restored.User.Alias.Value);
+
+			// A user signed in while the previous user's refresh runs keeps their own details.
+			restored.RefreshUser();
+			Assert.True(restored.SetSignedInUser(new UserDto { Id = 2, Email = "two@example.com" }, true, TestApp.Credentials(2)));
+			TestApp.WaitUntil(() => restored.User.Alias != null && restored.User.Alias.Value == "Two");
+			Assert.Equal(2, restored.User.Id);
 		}
 
 		[Fact]

@@ -3,6 +3,9 @@ using System.IO;
 using MvvmCross.Platform;
 using Xunit;
 using Lorvinix.Mobile.SQLite;
+using Lorvinix.Mobile.Sync;
+using Lorvinix.Sync.Client;
+using Lorvinix.UserEvents.Manager;
 
 namespace Lorvinix.Mobile.Tests
 {
@@ -77,6 +80,14 @@ namespace Lorvinix.Mobile.Tests
 			Assert.Equal("kept", settings.GetStringValue("Draft"));
 
 			Assert.Throws<InvalidOperationException>(() => app.SignIn(2));
+
+			// A database that a sign-in handler opens ahead of the factory's own handler moves too.
+			app = TestApp.Start();
+			new AppSyncManager(app, app.AuthenticationManager, app.Connectivity, () => new SyncManager(purpose => new KeyValueSettings(Mvx.Resolve<UserDataConnectorProviderFactory>(), "Library").Dispose()), () => new UserEventManager()).SetupSyncManager();
+			Mvx.Resolve<UserSettings>().SetStringValue("Draft", "kept");
+			app.SignIn(1);
+			Assert.Equal("kept", Mvx.Resolve<UserSettings>().GetStringValue("Draft"));
+			Assert.True(File.Exists(Path.Combine(TestApp.RootPath, "Users", "1", "Library.db")));
 		}
 
 		[Fact]

@@ -58,7 +58,7 @@ namespace Lorvinix.Mobile.Accounts
 
 		private void UpdateUserId()
 		{
-			m_userId = m_authenticationManager.IsSignedIn && m_authenticationManager.User != null ? m_authenticationManager.User.Id : (int?) null;
+			m_userId = m_authenticationManager.IsSignedIn && m_authenticationManager.User != null ? m_authenticationManager.User.Id : null;
 		}
 
 		IConnectorProvider CreateUserDataConnectorProvider(string relativePath, Func<string, IDbConnection> createConnection, Func<IConnector, bool> validateDatabase, Action<IConnector> createDatabase, Func<string, bool> isDatabaseCorrupt)

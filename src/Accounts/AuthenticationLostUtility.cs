@@ -95,7 +95,7 @@ namespace Lorvinix.Mobile.Accounts
 				// When the Unauthorized flag is unset but a WWW-Authenticate value exists, the
 				// status is recovered by building an exception from the response. Here both 401
 				// and 403 count as unauthorized.
-				HttpStatusCode? statusCode = ( (AutoWebServiceResponse) response ).CreateException( (string) null, (Exception) null ).ResponseStatusCode;
+				HttpStatusCode? statusCode = response.CreateException( null, null ).ResponseStatusCode;
 				unauthorized = statusCode == HttpStatusCode.Unauthorized || statusCode == HttpStatusCode.Forbidden;
 			}
 

@@ -76,7 +76,7 @@ namespace Lorvinix.Mobile.Accounts
 						savedUser.User = new UserDto
 						{
 							Id = userId,
-							Email = (PrivacyPairDto<string>) reader.GetString(1),
+							Email = reader.GetString(1),
 						};
 					}
 				} 

@@ -66,7 +66,7 @@ namespace Lorvinix.Mobile.Accounts
         {
             try
             {
-                ((IDisposable) m_connector).Dispose();
+                m_connector.Dispose();
             }
             finally
             {

@@ -21,8 +21,7 @@ namespace Lorvinix.Mobile
 			{
 				try
 				{
-					var ret = GetProviderForPathCore(relativePath, createConnection, validateDatabase, createDatabase, isDatabaseCorrupt);
-					return ret;
+					return GetProviderForPathCore(relativePath, createConnection, validateDatabase, createDatabase, isDatabaseCorrupt);
 				}
 				catch (DatabaseVersionException x)
 				{

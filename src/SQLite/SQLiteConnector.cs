@@ -193,8 +193,7 @@ namespace Lorvinix.Mobile.SQLite
 						// string.
 						if (raw.sqlite3_column_type(singleStatement, 0) == raw.SQLITE_NULL)
 							break;
-						var t = typeof(T);
-						result = (T) SQLiteConnectorUtility.GetColumn(singleStatement, 0, t);
+						result = (T) SQLiteConnectorUtility.GetColumn(singleStatement, 0, typeof(T));
 						// Breaking out stops the iterator, so statements after the one that
 						// produced a row are never prepared or run.
 						break;

@@ -182,7 +182,7 @@ insert into Users select UserId, Email, ImpersonatorId, AccessToken, AccessSecre
 drop table Users_backup;
 commit;
 ");
-				connector.ExecuteNonQuery("update Info set Version = @Version", "Version", 3);
+				connector.ExecuteNonQuery("update Info set Version = @Version", "Version", CurrentDatabaseSchemaVersion);
 
 				return true;
 			}

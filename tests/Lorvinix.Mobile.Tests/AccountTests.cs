@@ -42,10 +42,13 @@ namespace Lorvinix.Mobile.Tests
 			Assert.Equal("One", restored.User.Alias.Value);
 
 			// A user signed in while the previous user's refresh runs keeps their own details.
-			restored.RefreshUser();
-			Assert.True(restored.SetSignedInUser(new UserDto { Id = 2, Email = "two@example.com" }, true, TestApp.Credentials(2)));
-			TestApp.WaitUntil(() => restored.User.Alias != null && restored.User.Alias.Value == "Two");
-			Assert.Equal(2, restored.User.Id);
+			TestApp.RunOnUiThread(() =>
+			{
+				restored.RefreshUser();
+				Assert.True(restored.SetSignedInUser(new UserDto { Id = 2, Email = "two@example.com" }, true, TestApp.Credentials(2)));
+				TestApp.WaitUntil(() => restored.User.Alias != null && restored.User.Alias.Value == "Two");
+				Assert.Equal(2, restored.User.Id);
+			});
 		}
 
 		[Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -94,7 +95,43 @@ namespace Lorvinix.Mobile.Tests
 			while (!condition())
 			{
 				Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(20), "timed out");
+				(SynchronizationContext.Current as UiThreadSynchronizationContext)?.RunPosted();
 				Thread.Sleep(20);
+			}
+		}
+
+		/// <summary>
+		/// Runs the action as on an app's UI thread: what the library's awaits post back runs in turn
+		/// on this thread, while WaitUntil waits.
+		/// </summary>
+		public static void RunOnUiThread(Action action)
+		{
+			var previous = SynchronizationContext.Current;
+			SynchronizationContext.SetSynchronizationContext(new UiThreadSynchronizationContext());
+			try
+			{
+				action();
+			}
+			finally
+			{
+				SynchronizationContext.SetSynchronizationContext(previous);
+			}
+		}
+
+		sealed class UiThreadSynchronizationContext : SynchronizationContext
+		{
+			readonly ConcurrentQueue<Action> m_posted = new ConcurrentQueue<Action>();
+
+			public override void Post(SendOrPostCallback callback, object state)
+			{
+				m_posted.Enqueue(() => callback(state));
+			}
+
+			public void RunPosted()
+			{
+				Action posted;
+				while (m_posted.TryDequeue(out posted))
+					posted();
 			}
 		}
 
